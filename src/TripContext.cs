@@ -15,6 +15,7 @@ internal class TripContext(DbContextOptions<TripContext> options) : DbContext(op
     {
         var e = m.Entity<TripConfig>();
         e.HasKey(t => t.Id);
+        e.ComplexProperty(t => t.Settings);
         e.Ignore(t => t.Status);
         e.Ignore(t => t.Progress);
         e.Ignore(t => t.Total);

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CaminoOnScreen.Models;
-using CaminoOnScreen.Services;
 
 namespace CaminoOnScreen.Api;
 

@@ -1,5 +1,5 @@
 namespace CaminoOnScreen.Models;
-public class TripConfig
+public partial class TripConfig
 {
     /// <summary>
     /// The first eight hex characters of a new GUID, short enough for URLs like
@@ -10,13 +10,6 @@ public class TripConfig
     public string PhotosFolder { get; set; } = "";
     public string TracksFolder { get; set; } = "";
     public string OutputFolder { get; set; } = "";
-    public bool UseRawDecode  { get; set; } = true;
-    public int JpegQuality    { get; set; } = 88;
-    public bool HalfSize      { get; set; } = false;
-    /// <summary>
-    /// Leaves one core free for the web server, but never goes below one worker.
-    /// </summary>
-    public int Workers        { get; set; } = Math.Max(1, Environment.ProcessorCount - 1);
 
     public DateTime? LastExtracted { get; set; }
 

@@ -58,7 +58,7 @@ public class PhotoProcessor
         // finish in.
         var results = new PhotoEntry[files.Count];
         // Workers caps concurrent photos; zero would block every task forever.
-        var semaphore = new SemaphoreSlim(_trip.Workers);
+        var semaphore = new SemaphoreSlim(_trip.Settings.Workers);
         var done = 0;
 
         var tasks = files.Select((filePath, idx) => Task.Run(async () =>
@@ -167,8 +167,8 @@ public class PhotoProcessor
             var gps = TrackProcessor.Interpolate(tracks, dt);
             if (gps.HasValue)
             {
-                finalLat = gps.Value.lat;
-                finalLon = gps.Value.lon;
+                finalLat = gps.Value.Lat;
+                finalLon = gps.Value.Lon;
                 gpsSource = "interpolated";
             }
         }
@@ -210,7 +210,7 @@ public class PhotoProcessor
         try
         {
             var ms = new MagickReadSettings();
-            if (ext == ".arw" && !_trip.UseRawDecode)
+            if (ext == ".arw" && !_trip.Settings.UseRawDecode)
                 ms.Format = MagickFormat.Arw;
 
             using var img = new MagickImage(src, ms);
@@ -218,11 +218,11 @@ public class PhotoProcessor
 
             // HalfSize caps the long side at 1506 pixels instead of 3012; aspect ratio is kept and
             // smaller images are not upscaled.
-            var maxSize = (uint)(_trip.HalfSize ? 1506 : 3012);
+            var maxSize = (uint)(_trip.Settings.HalfSize ? 1506 : 3012);
             if (img.Width > maxSize || img.Height > maxSize)
                 img.Resize(new MagickGeometry(maxSize, maxSize) { IgnoreAspectRatio = false });
 
-            img.Quality = (uint)_trip.JpegQuality;
+            img.Quality = (uint)_trip.Settings.JpegQuality;
             img.Write(dst, MagickFormat.Jpeg);
         }
         catch { }
