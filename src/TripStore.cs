@@ -154,8 +154,9 @@ public class TripStore
     private static TripContext OpenContext(string id)
     {
         var dbPath = Path.Combine(ConfigDir, id + ".db");
+        // Without pooling the file is closed with the context, so Delete can remove it on Windows.
         var opts = new DbContextOptionsBuilder<TripContext>()
-            .UseSqlite($"Data Source={dbPath}")
+            .UseSqlite($"Data Source={dbPath};Pooling=False")
             .Options;
         var ctx = new TripContext(opts);
         // Every open creates the file and schema if absent, so opening an unknown id leaves an
