@@ -3,6 +3,7 @@
 // the real Windows Forms is used instead.
 using System.Collections.Concurrent;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace System.Windows.Forms;
 
@@ -26,7 +27,7 @@ public static class Application
 
     /// <summary>
     /// The message loop: actions posted by Form.Invoke and by the line reader run here, on the
-    /// calling thread, until Exit or Ctrl+C. A line naming a menu item clicks it; an empty line
+    /// calling thread, until Exit. A line naming a menu item clicks it; an empty line
     /// double-clicks the icon.
     /// </summary>
     public static void Run(ApplicationContext context)
@@ -35,14 +36,16 @@ public static class Application
         _loopThread = Thread.CurrentThread;
         foreach (var icon in NotifyIcon.All.Where(i => i.Visible))
             Console.WriteLine($"[tray] {icon.Text}: type {string.Join(" or ", icon.ContextMenuStrip?.Items.Where(i => i is not ToolStripSeparator).Select(i => i.Text) ?? [])}, or an empty line to double-click the icon.");
-        ConsoleCancelEventHandler onCancel = (_, e) => { e.Cancel = true; Exit(); };
-        Console.CancelKeyPress += onCancel;
+        // Ctrl+C, or the session ending, ends the loop as Exit does.
+        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, OnSignal);
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnSignal);
         new Thread(ReadInput) { IsBackground = true }.Start();
         OpenForms.Add(new Form());
         foreach (var action in loop.GetConsumingEnumerable()) action();
         OpenForms.Clear();
-        Console.CancelKeyPress -= onCancel;
     }
+
+    static void OnSignal(PosixSignalContext context) { context.Cancel = true; Exit(); }
 
     public static void Exit() => _loop?.CompleteAdding();
 
