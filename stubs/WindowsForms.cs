@@ -120,7 +120,7 @@ public class NotifyIcon : IDisposable
 {
     internal static readonly List<NotifyIcon> All = [];
 
-    public NotifyIcon() { lock (All) All.Add(this); }
+    public NotifyIcon() => All.Add(this);
 
     public Icon? Icon { get; set; }
     public string Text { get; set; } = "";
@@ -130,7 +130,7 @@ public class NotifyIcon : IDisposable
 
     internal void OnDoubleClick() => DoubleClick?.Invoke(this, EventArgs.Empty);
 
-    public void Dispose() { Visible = false; lock (All) All.Remove(this); }
+    public void Dispose() { Visible = false; All.Remove(this); }
 }
 
 public class ContextMenuStrip
