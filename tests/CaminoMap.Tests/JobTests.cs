@@ -170,20 +170,21 @@ public class JobTests(Host host) : IClassFixture<Host>
     public async Task AlbumsAreCheckedAndImportedAsDone()
     {
         var album = Host.Folder("album");
-        async Task<HttpStatusCode> Check() => (await Http.GetAsync($"/api/validate-album?folder={Uri.EscapeDataString(album)}")).StatusCode;
+        Task<HttpResponseMessage> Check() => Http.GetAsync($"/api/validate-album?folder={Uri.EscapeDataString(album)}");
+        Task<HttpResponseMessage> Import() => Post("/api/trips/import", new { name = "A", outputFolder = album });
         var json = Path.Combine(album, "photos_data.json");
 
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, await Check());
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Check()).StatusCode);
         File.WriteAllText(json, "[]");
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, await Check());
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Check()).StatusCode);
         File.WriteAllText(json, "{");
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, await Check());
-        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Post("/api/trips/import", new { name = "A", outputFolder = album })).StatusCode);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Check()).StatusCode);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Import()).StatusCode);
 
         File.WriteAllText(json, """[{"p":"a.jpg"},{"p":"b.jpg"}]""");
-        var valid = await Http.GetFromJsonAsync<JsonElement>($"/api/validate-album?folder={Uri.EscapeDataString(album)}");
+        var valid = await (await Check()).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(2, valid.GetProperty("photos").GetInt32());
-        var imported = await (await Post("/api/trips/import", new { name = "A", outputFolder = album })).Content.ReadFromJsonAsync<JsonElement>();
+        var imported = await (await Import()).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("Done", (await host.Status(imported.GetProperty("id").GetString()!)).GetProperty("status").GetString());
     }
 }
