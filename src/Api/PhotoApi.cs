@@ -7,6 +7,7 @@ public static class PhotoApi
 {
     record RotateRequest(string Path, int Delta);
     record HideRequest(string Path, bool Hidden);
+    static readonly object PatchLock = new();
 
     public static void Map(WebApplication app)
     {
@@ -45,27 +46,31 @@ public static class PhotoApi
         var jsonPath = System.IO.Path.Combine(trip.OutputFolder, "photos_data.json");
         if (!File.Exists(jsonPath)) return Results.NotFound(new { error = "photos_data.json missing" });
 
-        try
+        // One patch at a time, so none reads the file while another writes it or shares its temp file.
+        lock (PatchLock)
         {
-            var options = JsonOptions();
-            var photos = JsonSerializer.Deserialize<List<PhotoEntry>>(File.ReadAllText(jsonPath), options) ?? new();
-            var photo = photos.FirstOrDefault(p => p.Path == photoPath);
-            if (photo == null) return Results.NotFound(new { error = "photo not found" });
+            try
+            {
+                var options = JsonOptions();
+                var photos = JsonSerializer.Deserialize<List<PhotoEntry>>(File.ReadAllText(jsonPath), options) ?? new();
+                var photo = photos.FirstOrDefault(p => p.Path == photoPath);
+                if (photo == null) return Results.NotFound(new { error = "photo not found" });
 
-            var result = mutate(photo);
+                var result = mutate(photo);
 
-            // Writes to a temporary file and then moves it over the original, so a reader never
-            // sees a half-written photos_data.json.
-            var tmp = jsonPath + ".tmp";
-            File.WriteAllText(tmp, JsonSerializer.Serialize(photos, options));
-            File.Move(tmp, jsonPath, overwrite: true);
+                // Writes to a temporary file and then moves it over the original, so a reader never
+                // sees a half-written photos_data.json.
+                var tmp = jsonPath + ".tmp";
+                File.WriteAllText(tmp, JsonSerializer.Serialize(photos, options));
+                File.Move(tmp, jsonPath, overwrite: true);
 
-            return Results.Ok(result);
-        }
-        catch (Exception e)
-        {
-            log.LogError(e, "Failed to patch photo {path}", photoPath);
-            return Results.Problem("Failed to update photo data");
+                return Results.Ok(result);
+            }
+            catch (Exception e)
+            {
+                log.LogError(e, "Failed to patch photo {path}", photoPath);
+                return Results.Problem("Failed to update photo data");
+            }
         }
     }
 

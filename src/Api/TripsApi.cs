@@ -129,7 +129,8 @@ public static class TripsApi
     static IResult ServeSource(string id, string relpath, TripStore store)
     {
         var trip = store.Get(id);
-        if (trip is null) return Results.NotFound();
+        // An imported album has no photos folder to serve from.
+        if (trip is null || string.IsNullOrEmpty(trip.PhotosFolder)) return Results.NotFound();
 
         var fullPath = Path.GetFullPath(Path.Combine(trip.PhotosFolder, relpath));
 

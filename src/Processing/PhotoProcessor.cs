@@ -160,9 +160,10 @@ public class PhotoProcessor
         double? finalLat = lat, finalLon = lon;
         string gpsSource = "exif";
 
-        // Interpolation only fills photos lacking an EXIF position; the time is taken as local.
+        // Interpolation only fills photos lacking an EXIF position; the time is taken as local and
+        // turned to UTC, as track times are.
         if (finalLat is null && date is not null &&
-            DateTime.TryParse(date, null, DateTimeStyles.AssumeLocal, out var dt))
+            DateTime.TryParse(date, null, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out var dt))
         {
             var gps = TrackProcessor.Interpolate(tracks, dt);
             if (gps.HasValue)
@@ -177,8 +178,10 @@ public class PhotoProcessor
         string? imgUrl = null;
         if (RawExtensions.Contains(ext))
         {
-            var previewName = Path.GetFileNameWithoutExtension(fileName) + ".jpg";
+            // Named by relative path, so raw files of the same name in other subfolders keep their own.
+            var previewName = Path.ChangeExtension(relPath, ".jpg");
             var previewPath = Path.Combine(previewDir, previewName);
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(previewPath)!);
             // Existing previews are reused, so changing size or quality needs the old files
             // deleted.
             if (!File.Exists(previewPath))
@@ -210,7 +213,7 @@ public class PhotoProcessor
         try
         {
             var ms = new MagickReadSettings();
-            if (ext == ".arw" && !_trip.Settings.UseRawDecode)
+            if (ext == ".arw" && _trip.Settings.UseRawDecode)
                 ms.Format = MagickFormat.Arw;
 
             using var img = new MagickImage(src, ms);

@@ -25,6 +25,9 @@ public sealed class Host : IDisposable
     {
         // ApplicationData follows XDG_CONFIG_HOME on Linux, and only once that folder exists.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        // Photos are taken on local time in Spain, two hours ahead of the tracks' UTC in May.
+        Environment.SetEnvironmentVariable("TZ", "Europe/Madrid");
+        TimeZoneInfo.ClearCachedData();
         _server = Task.Run(() => WebHost.RunAsync(_stop.Token, new TripStore()));
         for (var tries = 0; ; tries++)
             try { Http.GetAsync("/api/trips").Result.EnsureSuccessStatusCode(); break; }

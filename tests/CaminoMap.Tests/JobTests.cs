@@ -19,15 +19,16 @@ public class JobTests(Host host) : IClassFixture<Host>
         JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "photos_data.json"))).RootElement
             .EnumerateArray().ToDictionary(p => p.GetProperty("p").GetString()!);
 
-    /// <summary>A trip of a GPS photo, a portrait photo and a raw file without position, and a track, extracted once.</summary>
+    /// <summary>A trip of a GPS photo, a portrait photo and two raw files of one name without position, and a track, extracted once.</summary>
     async Task<(string Id, string Output)> ExtractedTrip()
     {
         string photos = Host.Folder("photos"), tracks = Host.Folder("tracks"), output = Path.Combine(photos, "..", "out");
         Host.Photo(Path.Combine(photos, "a.jpg"), "2024:05:01 10:00:00", gps: (42.5, -8.25));
         Host.Photo(Path.Combine(photos, "b.jpg"), "2024:05:01 10:00:05", orientation: 6);
         Host.Raw(Path.Combine(photos, "c.arw"), 1600, 24, "2024:05:01 10:00:10");
+        Host.Raw(Path.Combine(Directory.CreateDirectory(Path.Combine(photos, "day2")).FullName, "c.arw"), 1600, 48, "2024:05:01 10:00:15");
         File.WriteAllText(Path.Combine(tracks, "walk.tcx"),
-            Host.Tcx(Host.Point("2024-05-01T10:00:00Z", 42, -9) + Host.Point("2024-05-01T10:00:20Z", 43, -8)));
+            Host.Tcx(Host.Point("2024-05-01T08:00:00Z", 42, -9) + Host.Point("2024-05-01T08:00:20Z", 43, -8)));
         var id = await host.NewTrip(new
         {
             name = "Camino", photosFolder = photos, tracksFolder = tracks, outputFolder = output,
@@ -96,10 +97,11 @@ public class JobTests(Host host) : IClassFixture<Host>
         Assert.Equal(("2024-05-01 10:00:05", 42.25, -8.75, "interpolated", "P"), Placed(photos["b.jpg"]));
         Assert.Equal(("2024-05-01 10:00:10", 42.5, -8.5, "interpolated", "L"), Placed(photos["c.arw"]));
         Assert.Equal("source/a.jpg", photos["a.jpg"].GetProperty("img").GetString());
-        Assert.Equal("previews/c.jpg", photos["c.arw"].GetProperty("img").GetString());
+        Assert.Equal(("previews/c.jpg", "previews/day2/c.jpg"), (photos["c.arw"].GetProperty("img").GetString(), photos["day2/c.arw"].GetProperty("img").GetString()));
 
         using var preview = new MagickImage(Path.Combine(output, "previews", "c.jpg"));
-        Assert.Equal((1506u, 70u), (preview.Width, preview.Quality));
+        using var day2 = new MagickImage(Path.Combine(output, "previews", "day2", "c.jpg"));
+        Assert.Equal((1506u, 23u, 70u, 45u), (preview.Width, preview.Height, preview.Quality, day2.Height));
         var tracks = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "tracks_data.json"))).RootElement;
         Assert.Equal("walk.tcx", tracks[0].GetProperty("name").GetString());
 
