@@ -113,17 +113,17 @@ public class PhotoProcessor
             var ifd0 = dirs.OfType<ExifIfd0Directory>().FirstOrDefault();
 
             // Prefers capture time over file modification time, checking both directories.
-            date = exif?.GetDescription(36867)   // DateTimeOriginal
-                ?? ifd0?.GetDescription(36867)
-                ?? exif?.GetDescription(306)      // DateTime
-                ?? ifd0?.GetDescription(306);
+            date = exif?.GetDescription(ExifDirectoryBase.TagDateTimeOriginal)
+                ?? ifd0?.GetDescription(ExifDirectoryBase.TagDateTimeOriginal)
+                ?? exif?.GetDescription(ExifDirectoryBase.TagDateTime)
+                ?? ifd0?.GetDescription(ExifDirectoryBase.TagDateTime);
 
             var gps = dirs.OfType<GpsDirectory>().FirstOrDefault();
             var geo = gps?.GetGeoLocation();
             if (geo.HasValue) { lat = geo.Value.Latitude; lon = geo.Value.Longitude; }
 
             // Orientation: 5-8 are transposed (portrait)
-            var orient = ifd0?.GetInt32(274) ?? 1;
+            var orient = ifd0?.GetInt32(ExifDirectoryBase.TagOrientation) ?? 1;
             // Orientations 5 to 8 swap width and height, so the image shows upright as portrait.
             isPortrait = orient is 5 or 6 or 7 or 8;
         }
