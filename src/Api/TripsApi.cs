@@ -143,11 +143,11 @@ public static class TripsApi
         if (!File.Exists(fullPath)) return Results.NotFound();
 
         var ext = Path.GetExtension(fullPath).ToLowerInvariant();
-        var ct  = ext switch { ".jpg" or ".jpeg" => "image/jpeg", ".png" => "image/png", _ => "application/octet-stream" };
-        return Results.File(fullPath, ct);
+        var contentType = ext switch { ".jpg" or ".jpeg" => "image/jpeg", ".png" => "image/png", _ => "application/octet-stream" };
+        return Results.File(fullPath, contentType);
     }
 
-    static IResult ServeFile(string id, TripStore store, string rel, string ct)
+    static IResult ServeFile(string id, TripStore store, string rel, string contentType)
     {
         var trip = store.Get(id);
         if (trip is null) return Results.NotFound();
@@ -161,7 +161,7 @@ public static class TripsApi
 
         if (!File.Exists(path)) return Results.NotFound();
 
-        return Results.File(path, ct);
+        return Results.File(path, contentType);
     }
 
     // ── Import existing album ─────────────────────────────────────────────────

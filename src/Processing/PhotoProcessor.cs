@@ -134,8 +134,8 @@ public class PhotoProcessor
         {
             try
             {
-                var ms = new MagickReadSettings { Format = MagickFormat.Arw };
-                using var img = new MagickImage(filePath, ms);
+                var readSettings = new MagickReadSettings { Format = MagickFormat.Arw };
+                using var img = new MagickImage(filePath, readSettings);
                 var profile = img.GetExifProfile();
                 if (profile != null)
                 {
@@ -212,11 +212,11 @@ public class PhotoProcessor
     {
         try
         {
-            var ms = new MagickReadSettings();
+            var readSettings = new MagickReadSettings();
             if (ext == ".arw" && _trip.Settings.UseRawDecode)
-                ms.Format = MagickFormat.Arw;
+                readSettings.Format = MagickFormat.Arw;
 
-            using var img = new MagickImage(src, ms);
+            using var img = new MagickImage(src, readSettings);
             img.AutoOrient();
 
             // HalfSize caps the long side at 1506 pixels instead of 3012; aspect ratio is kept and

@@ -82,7 +82,7 @@ public static class TrackProcessor
     {
         // Reads RawPoints, so BuildRawPoints must already have run on each track. The first track
         // whose time range covers the photo wins.
-        TrackPoint? best = null, nextBest = null;
+        TrackPoint? before = null, after = null;
         foreach (var track in tracks)
         {
             var pts = track.RawPoints;
@@ -97,16 +97,16 @@ public static class TrackProcessor
                 int mid = (lo + hi) / 2;
                 if (pts[mid].Time <= photoTime) lo = mid; else hi = mid;
             }
-            best = pts[lo]; nextBest = pts[hi]; break;
+            before = pts[lo]; after = pts[hi]; break;
         }
 
-        if (best == null || nextBest == null) return null;
+        if (before == null || after == null) return null;
 
-        var span = (nextBest.Time - best.Time).TotalSeconds;
+        var span = (after.Time - before.Time).TotalSeconds;
         // Example: points at 10:00:00 and 10:00:20 with the photo at 10:00:05 give frac 0.25.
         // Points with identical times take the first one's position instead of dividing by zero.
-        var frac = span < 0.001 ? 0.0 : (photoTime - best.Time).TotalSeconds / span;
+        var frac = span < 0.001 ? 0.0 : (photoTime - before.Time).TotalSeconds / span;
         frac = Math.Clamp(frac, 0.0, 1.0);
-        return (best.Lat + frac * (nextBest.Lat - best.Lat), best.Lon + frac * (nextBest.Lon - best.Lon));
+        return (before.Lat + frac * (after.Lat - before.Lat), before.Lon + frac * (after.Lon - before.Lon));
     }
 }
