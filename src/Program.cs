@@ -1,7 +1,3 @@
-using CaminoOnScreen.Api;
-using CaminoOnScreen.Models;
-using CaminoOnScreen.Processing;
-
 namespace CaminoOnScreen;
 
 internal static class Program

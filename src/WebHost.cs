@@ -52,8 +52,8 @@ public static class WebHost
         app.MapGet("/icon-camino-map.png", () => Results.File(EmbeddedAssets.IconPng, "image/png"));
         app.MapGet("/", () => Results.Redirect("/trips.html"));
 
-        CaminoOnScreen.Api.TripsApi.Map(app);
-        CaminoOnScreen.Api.PhotoApi.Map(app);
+        TripsApi.Map(app);
+        PhotoApi.Map(app);
 
         await app.RunAsync(ct);
     }

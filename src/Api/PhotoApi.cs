@@ -43,7 +43,7 @@ public static class PhotoApi
         var trip = store.Get(id);
         if (trip == null) return Results.NotFound(new { error = "trip not found" });
 
-        var jsonPath = System.IO.Path.Combine(trip.OutputFolder, "photos_data.json");
+        var jsonPath = Path.Combine(trip.OutputFolder, "photos_data.json");
         if (!File.Exists(jsonPath)) return Results.NotFound(new { error = "photos_data.json missing" });
 
         // One patch at a time, so none reads the file while another writes it or shares its temp file.

@@ -67,8 +67,7 @@ public class PhotoProcessor
             try
             {
                 ct.ThrowIfCancellationRequested();
-                var entry = ProcessPhoto(filePath, previewDir, tracks, existing);
-                results[idx] = entry;
+                results[idx] = ProcessPhoto(filePath, previewDir, tracks, existing);
                 var d = Interlocked.Increment(ref done);
                 if (d % 50 == 0 || d == files.Count)
                     _progress(d, files.Count, $"{d} / {files.Count} photos");

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using System.Xml.Linq;
 
 namespace CaminoOnScreen.Processing;
@@ -28,8 +29,8 @@ public static class TrackProcessor
         var path = Path.Combine(outputFolder, "tracks_data.json");
         // Camel case gives the keys name, date and points. Timestamps and RawPoints are
         // JsonIgnore, so only coordinates reach the map.
-        var options = new System.Text.Json.JsonSerializerOptions { PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase };
-        File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(tracks, options));
+        var options = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+        File.WriteAllText(path, JsonSerializer.Serialize(tracks, options));
     }
 
     static TrackData ParseTcx(string file)
