@@ -180,11 +180,13 @@ public class PhotoProcessor
             // Named by relative path, so raw files of the same name in other subfolders keep their own.
             var previewName = Path.ChangeExtension(relPath, ".jpg");
             var previewPath = Path.Combine(previewDir, previewName);
-            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(previewPath)!);
             // Existing previews are reused, so changing size or quality needs the old files
             // deleted.
             if (!File.Exists(previewPath))
+            {
+                System.IO.Directory.CreateDirectory(Path.GetDirectoryName(previewPath)!);
                 GeneratePreview(filePath, previewPath, ext);
+            }
             imgUrl = File.Exists(previewPath) ? "previews/" + previewName : null;
         }
         else
